@@ -68,7 +68,7 @@ expect "start box" window QuickSupport
 expect "relay config" relay_config
 expect "marker EXISTING" grep -qx EXISTING "$state/session-state.txt"
 session
-expect "launcher ended" answer QuickSupport Return
+expect "end box answered" answer QuickSupport Return
 expect "launcher ended" ended
 expect "original back byte for byte" cmp -s "$work/original" "$config"
 expect "no backup or marker" test ! -e "$state/RustDesk2.toml.original" -a ! -e "$state/session-state.txt"
@@ -80,7 +80,7 @@ launch
 expect "start box" window QuickSupport
 expect "relay config" relay_config
 session
-expect "launcher ended" answer QuickSupport Return
+expect "end box answered" answer QuickSupport Return
 expect "config gone" nothing_written
 report "session with no config"
 
@@ -92,12 +92,12 @@ expect "cancel" answer "Encerrar atendimento" Escape
 expect "warning" answer "QuickSupport - Aviso" Return
 expect "launcher ended" ended
 expect "relay config stays" relay_config
-expect "backup and marker stay" cmp -s "$work/original" "$state/RustDesk2.toml.original"
+expect "backup stays" cmp -s "$work/original" "$state/RustDesk2.toml.original"
 expect "marker stays" grep -qx EXISTING "$state/session-state.txt"
 expect "client closed" close_client
 launch
 session
-expect "launcher ended" answer QuickSupport Return
+expect "end box answered" answer QuickSupport Return
 expect "original back after the next session" cmp -s "$work/original" "$config"
 report "cancel while the client is open, then the next run"
 
