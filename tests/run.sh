@@ -113,8 +113,8 @@ for marker in EXISTING unknown; do
 done
 report "recovery that refuses"
 
-refused() {  # the launcher, or the one given, warns and writes nothing
-  launch "$@"
+refused() {  # the given launcher warns (the label says why) and writes nothing
+  launch "$1"
   expect "warning ($2)" answer "QuickSupport - Aviso" Return
   expect "nothing written ($2)" nothing_written
 }
