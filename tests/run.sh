@@ -11,7 +11,8 @@ work=$(mktemp -d)
 pids=() fault= passed=0 failed=0
 trap 'kill "${pids[@]}" $(pgrep -f "$work/") $xvfb 2>/dev/null; rm -rf "$work"' EXIT
 exec 3>"$work/display"
-Xvfb -displayfd 3 -screen 0 1024x768x24 >/dev/null 2>&1 &
+# -noreset: otherwise the server resets when its last client leaves, and refuses a launcher that connects meanwhile.
+Xvfb -displayfd 3 -noreset -screen 0 1024x768x24 >/dev/null 2>&1 &
 xvfb=$!
 for i in $(seq 50); do [ -s "$work/display" ] && break; sleep 0.1; done
 export DISPLAY=:$(cat "$work/display")
