@@ -75,11 +75,9 @@ internal static class QuickSupportLauncher
                 throw new Exception("Chave publica incorporada invalida. Gere o QuickSupport novamente.");
             }
 
-            string tempRoot = Path.GetTempPath();
-            string runtimePrefix = "TorveTixQS-";
             // A fresh GUID folder per run keeps runs from colliding with files left by earlier
             // runs.
-            runtimeDir = Path.Combine(tempRoot, runtimePrefix + Guid.NewGuid().ToString("N"));
+            runtimeDir = Path.Combine(Path.GetTempPath(), "TorveTixQS-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(runtimeDir);
             string rustDeskPath = Path.Combine(runtimeDir, "rustdesk.exe");
             ExtractResource("rustdesk_payload", rustDeskPath);
